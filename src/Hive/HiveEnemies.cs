@@ -75,7 +75,8 @@ namespace VoidBreach.Hive
             }
             if (def.name.StartsWith("Room_"))
             {
-                var n = random.Next(Plugin.RoomMin.Value, Plugin.RoomMax.Value + 1);
+                // With RoomMin set above RoomMax, every room gets RoomMin.
+                var n = random.Next(Plugin.RoomMin.Value, Math.Max(Plugin.RoomMin.Value, Plugin.RoomMax.Value) + 1);
                 // Bigger rooms are likelier to hold a titan; 1x1 rooms never do.
                 var cells = def.cells.Count;
                 // Chance of a titan by cell count: 9 or more gives 0.5, 3 to 8 gives 0.35, 2 gives
