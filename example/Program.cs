@@ -41,7 +41,7 @@ namespace Example
                     case "move": World.MoveBy(new Vector3(F(1), F(2), F(3))); Host.Run(1f); break;
                     case "run":
                         Objective given = World.NewRun(words.Length > 1 ? int.Parse(words[1]) : null);
-                        Console.WriteLine($"new run: {World.Run.MainObjectives.Count} main objectives; this sector: {given.Asset.name}");
+                        Console.WriteLine($"new run: {World.Run.MainObjectives.Count} main objectives; the ship is in {World.Ship.Sector.Name}: {given.Asset.name}");
                         Host.Run(1f);
                         break;
                     case "sector":

@@ -104,12 +104,16 @@ namespace Example
             return new GameSessionSector { Id = 100 + sectors, Name = "Sector " + sectors };
         }
 
-        // A new run is set up (the mission offer) and this sector is given one of its objectives.
+        // A new run is set up (the mission offer), and the ship arrives in a sector given one of its
+        // objectives.
         public static Objective NewRun(int? index = null)
         {
             run = new CampaignRun(Environment.TickCount);
             run.Setup();
-            return index == null ? run.GiveObjective(Ship.Sector) : run.GiveObjective(Ship.Sector, index.Value);
+            GameSessionSector sector = NewSector();
+            Objective given = index == null ? run.GiveObjective(sector) : run.GiveObjective(sector, index.Value);
+            Ship.Sector = sector;
+            return given;
         }
 
         public static CampaignRun Run => run;

@@ -118,7 +118,7 @@ namespace UnityEngine
                 var list = new List<FieldInfo>();
                 for (var t = type; t != null && !IsBookkeeping(t); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        list.Add(f);
+                        if (!typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f); // events aren't serialized
                 return fieldCache[type] = list.ToArray();
             }
         }
