@@ -90,7 +90,7 @@ namespace VoidBreach.Hive
                 // platform.
                 Transform piecePos = AddPiece(deckParent, shaftParent.transform, p, occupied, dead ? damaged.transform : null);
                 if (dead)
-                    damagedGravity.Lights.AddRange(piecePos.GetComponentsInChildren<Light>());
+                    damagedGravity.Lights.AddRange(piecePos.GetComponentsInChildren<Light>(true));
                 built++;
             }
 
