@@ -33,7 +33,6 @@ namespace FMOD
     public struct ATTRIBUTES_3D
     {
         public VECTOR position;
-        public VECTOR velocity;
         public VECTOR forward;
         public VECTOR up;
     }
@@ -121,26 +120,12 @@ namespace FMOD
             return RESULT.OK;
         }
 
-        public RESULT getPaused(out bool paused)
-        {
-            var state = State;
-            paused = state != null && state.Paused;
-            return state != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
-        }
-
         public RESULT setVolume(float volume)
         {
             var state = State;
             if (state == null) return RESULT.ERR_INVALID_HANDLE;
             state.Volume = volume;
             return RESULT.OK;
-        }
-
-        public RESULT getVolume(out float volume)
-        {
-            var state = State;
-            volume = state != null ? state.Volume : 0f;
-            return state != null ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
         }
     }
 }

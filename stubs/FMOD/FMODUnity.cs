@@ -26,7 +26,6 @@ namespace FMODUnity
 
     public class StudioGlobalParameterTrigger : MonoBehaviour
     {
-        public string Parameter;
         public float Value;
         public float Applied;
         public int Triggered;

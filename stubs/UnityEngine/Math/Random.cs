@@ -5,8 +5,6 @@ namespace UnityEngine
     {
         private static System.Random rng = new System.Random();
 
-        public static void InitState(int seed) => rng = new System.Random(seed);
-
         public static int Range(int minInclusive, int maxExclusive)
             => maxExclusive > minInclusive ? rng.Next(minInclusive, maxExclusive) : minInclusive;
 

@@ -21,7 +21,5 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(layerName)) return -1;
             return System.Array.IndexOf(Builtin, layerName);
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < Builtin.Length ? Builtin[layer] : "";
     }
 }

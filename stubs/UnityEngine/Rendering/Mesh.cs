@@ -58,8 +58,6 @@ namespace UnityEngine
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
 
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
-
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
