@@ -165,7 +165,7 @@ namespace VoidBreach.Tests
             World.MoveTo(Piece(1).position + Vector3.up * 0.3f);
             var flicker = new List<Color>();
             var seen = new HashSet<float>();
-            for (int i = 0; i < 120; i++)
+            for (int i = 0; i < 600; i++)
             {
                 Host.Frame();
                 foreach (Light l in Lamps(Piece(1))) { flicker.Add(l.color); seen.Add(l.intensity); }

@@ -42,7 +42,7 @@ namespace VoidBreach.Tests
             Keyboard.current.Hold(Plugin.RelayKey.Value, false);
             World.Player.HasJetpack = false;
             World.Player.Health.HealthValue = World.Player.Health.MaxHealth;
-            World.MoveTo(new Vector3(0f, 0.1f, 0f));
+            World.Player.Locomotion.SetPositionAndRotation(new Vector3(0f, 0.1f, 0f), Quaternion.identity);
             Host.Run(0.1f);
             VoidGuns.VoidGunsApi.Clear();
         }
