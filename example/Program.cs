@@ -39,6 +39,7 @@ namespace Example
                     case "hold": Keyboard.current.Hold(Enum.Parse<Key>(words[1], true), true); Host.Run(1f); break;
                     case "release": Keyboard.current.Hold(Enum.Parse<Key>(words[1], true), false); Host.Run(1f); break;
                     case "move": World.MoveBy(new Vector3(F(1), F(2), F(3))); Host.Run(1f); break;
+                    case "hit": Hit(words[1], F(2)); Host.Run(1f); break;
                     case "run":
                         Objective given = World.NewRun(words.Length > 1 ? int.Parse(words[1]) : null);
                         Console.WriteLine($"new run: {World.Run.MainObjectives.Count} main objectives; the ship is in {World.Ship.Sector.Name}: {given.Asset.name}");
@@ -49,10 +50,20 @@ namespace Example
                         Console.WriteLine("the ship is in " + World.Ship.Sector.Name);
                         Host.Run(1f);
                         break;
-                    default: Console.WriteLine("chat lines start with /; else wait, hold, release, move, run, sector"); break;
+                    default: Console.WriteLine("chat lines start with /; else wait, hold, release, move, hit, run, sector"); break;
                 }
                 Print();
             }
+        }
+
+        // Void Guns' part of a player's shot: the spawned enemy of that kind nearest the player loses the damage.
+        private static void Hit(string kind, float damage)
+        {
+            Vector3 at = World.Player.transform.position;
+            VoidGuns.Enemy target = VoidGuns.VoidGunsApi.Spawned.Where(e => e.Kind == kind)
+                .OrderBy(e => Vector3.Distance(e.Position, at)).FirstOrDefault();
+            if (target != null && VoidGuns.VoidGunsApi.Health(target.Id, out float health, out float max))
+                VoidGuns.VoidGunsApi.SetHealth(target.Id, health - damage, max);
         }
 
         // What came back since the last line: the chat replies, the log, and the HUD drawn last frame.

@@ -24,12 +24,12 @@ namespace Example
     {
         public static PlayerShip Ship;
         public static LocalPlayer Player;
-        public static BaseUnityPlugin Plugin;
         private static int sectors;
         private static CampaignRun run;
 
         // A player ship in a sector, a ship room with air, a jetpack rack on the ship, the local
-        // player aboard, a main camera, the audio snapshot, and two main objectives on offer.
+        // player aboard, a main camera, the audio snapshot, the game's sound bank (a siren and an
+        // explosion, the sounds the plug-in looks up by keyword), and two main objectives on offer.
         public static void Build()
         {
             GameObject ship = new GameObject("PlayerShip");
@@ -72,6 +72,7 @@ namespace Example
 
             GameObject audio = new GameObject("Audio");
             audio.AddComponent<SnapshotController>().InSpaceParameterTrigger = audio.AddComponent<StudioGlobalParameterTrigger>();
+            RuntimeManager.AddBank("Master", ("event:/Hive/Siren", true), ("event:/Hive/Explosion", true));
 
             Offer("Objective_Salvage", "Salvage Run", "1111111111111111aaaaaaaaaaaaaaaa");
             Offer("Objective_Bounty", "Bounty Hunt", "2222222222222222bbbbbbbbbbbbbbbb");
@@ -91,11 +92,10 @@ namespace Example
         }
 
         // Loads the plug-in from its DLL as BepInEx does, and lets VoidManager pick up its parts.
-        public static BaseUnityPlugin Load()
+        public static void Load()
         {
-            Plugin = Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "VoidBreach.dll"));
-            VoidManager.PluginHandler.Load(Plugin.GetType().Assembly);
-            return Plugin;
+            BaseUnityPlugin plugin = Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "VoidBreach.dll"));
+            VoidManager.PluginHandler.Load(plugin.GetType().Assembly);
         }
 
         public static GameSessionSector NewSector()

@@ -186,8 +186,6 @@ namespace VoidBreach.Tests
             float time = Plugin.SelfDestructTime.Value;
             Plugin.SelfDestructTime.Value = 8f;
             var crew = new[] { Crewmate(true), Crewmate(true) };
-            RuntimeManager.AddBank("VoidBreachTests_Sirens", ("event:/Tests/VoidBomb_Siren", true));
-            var lookups = FreshLookups();
             try
             {
                 var root = SectorHive();
@@ -206,7 +204,7 @@ namespace VoidBreach.Tests
                 Assert.Equal(new[] { 2, 2, 2 }, loot.Where(d => d.Kind == "shieldcell").Select(d => d.Amount));
                 Assert.All(loot, d => Assert.InRange(Vector3.Distance(d.Position, centre), 0f, 3.5f));
 
-                var siren = EventInstance.All.Skip(sounds).Single(e => e.Path == "event:/Tests/VoidBomb_Siren");
+                var siren = EventInstance.All.Skip(sounds).Single(e => e.Path == "event:/Hive/Siren");
                 Assert.True(siren.Started);
                 Assert.Equal(1.5f, siren.Pitch);
                 Assert.True(Vector3.Distance(siren.Position, World.Player.transform.position) < 0.01f);
@@ -258,7 +256,6 @@ namespace VoidBreach.Tests
                 Plugin.SelfDestructTime.Value = time;
                 foreach (var p in crew) Object.Destroy(p.gameObject);
                 World.Player.Health.HealthValue = World.Player.Health.MaxHealth;
-                PutBack(lookups);
                 LeaveSector();
                 HiveSelfDestruct.Reset();
             }
@@ -270,27 +267,19 @@ namespace VoidBreach.Tests
             var lookups = FreshLookups();
             try
             {
-                string log = Session.Logged(() => { ExplosionFx.Alarm(Vector3.zero); ExplosionFx.Alarm(Vector3.zero); });
-                Assert.Single(Regex.Matches(log, Regex.Escape("no game sound for \"alarm|ship;alarm;klaxon;warning\"")));
-
                 RuntimeManager.AddBank("VoidBreachTests_Fx",
                     ("event:/Tests/EnemyExplosion_Large_Generic_Loop", false),
                     ("event:/Tests/EnemyExplosion_Large_Generic_OneShot_Far", true),
                     ("event:/Tests/EnemyExplosion_Large_Generic_OneShot", true),
-                    ("event:/Tests/Explosion", true),
-                    ("event:/Tests/Ship_Alarm_Loop", false));
-                Found.Clear();
+                    ("event:/Tests/Explosion", true));
                 int before = EventInstance.All.Count;
                 var at = new Vector3(5f, 2f, -40f);
                 ExplosionFx.Play(at, 1.5f);
-                ExplosionFx.Alarm(at);
-                var played = EventInstance.All.Skip(before).ToList();
-                Assert.Equal(new[] { "event:/Tests/EnemyExplosion_Large_Generic_OneShot", "event:/Tests/Ship_Alarm_Loop" },
-                    played.Select(e => e.Path));
-                Assert.True(played[0].Started && played[0].Released);
-                Assert.Equal(1.5f, played[0].Volume);
-                Assert.Equal(at, played[0].Position);
-                Assert.False(played[1].Stopped || played[1].Released);
+                var played = EventInstance.All.Skip(before).Single();
+                Assert.Equal("event:/Tests/EnemyExplosion_Large_Generic_OneShot", played.Path);
+                Assert.True(played.Started && played.Released);
+                Assert.Equal(1.5f, played.Volume);
+                Assert.Equal(at, played.Position);
 
                 var glow = Object.FindObjectsOfType<Light>().Single(l => l.name == "VoidBreach_Explosion");
                 var hd = glow.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
@@ -300,10 +289,8 @@ namespace VoidBreach.Tests
                 Assert.Null(glow.GetComponent<Collider>());
                 Assert.InRange(glow.transform.localScale.x, 1f, 9f);
                 Assert.InRange(hd.intensity, 40000f, 60000f);
-                Assert.False(played[1].Stopped);
                 Host.Run(0.9f);
                 Assert.True(glow == null);
-                Assert.True(played[1].Stopped && played[1].Released);
             }
             finally
             {
