@@ -51,7 +51,7 @@ namespace VoidBreach.Mission
 
             // The copy carries the base's mission logic, rewards and encounters.
             asset = UnityEngine.Object.Instantiate(from);
-            asset.name = "HOLLOW Hive";
+            asset.name = asset.DisplayName = "HOLLOW Hive";
             asset.ContainerGuid = Guid;
             VirtualResources.Add(Guid, asset);
             baseName = from.name;

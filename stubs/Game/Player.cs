@@ -112,10 +112,10 @@ namespace CG.Game.Player
             ZonedSpacePlatform = platform;
         }
 
-        // Floating free with gravity off, the character swims.
+        // Floating free with gravity off and no jetpack worn, the character swims.
         private void Update()
         {
-            if (!Grounded && !UseGravity) SwimZeroGrav.UpdatePosition();
+            if (!Grounded && !UseGravity && !GetComponent<Player>().HasJetpack) SwimZeroGrav.UpdatePosition();
         }
     }
 

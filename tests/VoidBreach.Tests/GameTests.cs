@@ -58,6 +58,14 @@ namespace VoidBreach.Tests
             Near((me.forward * 20f + me.up * 40f) / Mathf.Sqrt(2f), Push(locomotion, new Vector3(0f, 1f, 1f)));
             Near(Vector3.zero, Push(locomotion, Vector3.zero));
 
+            // a jetpack wearer in the zero-g section flies and doesn't swim
+            var damaged = hive.Find("Damaged").GetComponentInChildren<BoxCollider>(true);
+            World.MoveTo(damaged.transform.TransformPoint(damaged.center));
+            World.Player.HasJetpack = true;
+            Near(Vector3.zero, Push(locomotion, new Vector3(0f, 0f, 1f)));
+            World.Player.HasJetpack = false;
+            Near(me.forward * 20f, Push(locomotion, new Vector3(0f, 0f, 1f)));
+
             var other = new GameObject("Crewmate").AddComponent<Player>();
             try
             {

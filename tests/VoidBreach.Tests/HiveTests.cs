@@ -330,5 +330,32 @@ namespace VoidBreach.Tests
                 Object.Destroy(bare);
             }
         }
+
+        [Fact]
+        public void HollowStyleColoursTheWallsScreensGlassAndCapLights()
+        {
+            bool hollow = Plugin.HollowStyle.Value;
+            try
+            {
+                foreach (bool on in new[] { false, true })
+                {
+                    Plugin.HollowStyle.Value = on;
+                    Session.Chat("/breach test 42");
+                    Transform hive = Hive();
+                    Material[] room = hive.Find("Pieces").Cast<Transform>().First(p => p.name.StartsWith("Room_")).GetComponent<MeshRenderer>().sharedMaterials;
+                    Material capLights = hive.Find("Hull/TopCap").GetComponent<MeshRenderer>().sharedMaterials[1];
+                    Color glow = Plugin.GlowColor.Value;
+                    Assert.Equal(on ? Plugin.HullTint.Value : Color.white, room[0].GetColor("_BaseColor"));
+                    Assert.Equal(on ? glow * Plugin.ScreenGlow.Value : Color.white, room[1].GetColor("_UnlitColor"));
+                    Assert.Equal(on ? glow * 0.08f : new Color(0.12f, 0.16f, 0.2f), room[2].GetColor("_UnlitColor"));
+                    Assert.Equal((on ? glow : new Color(1f, 0.95f, 0.85f)) * 1.5f, capLights.GetColor("_UnlitColor"));
+                }
+            }
+            finally
+            {
+                Plugin.HollowStyle.Value = hollow;
+                Session.Chat("/breach clear");
+            }
+        }
     }
 }

@@ -117,7 +117,7 @@ namespace VoidBreach.Tests
 
                 log = Register("HUNT");
                 Assert.Contains("the HOLLOW Hive mission is registered, copied from Objective_Bounty", log);
-                Assert.Equal("Bounty Hunt", HiveAsset().DisplayName);
+                Assert.Equal("HOLLOW Hive", HiveAsset().DisplayName);
             }
             finally
             {
