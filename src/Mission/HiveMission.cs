@@ -2,7 +2,6 @@ using System;
 using CG.Game.Scenarios;
 using HarmonyLib;
 using ResourceAssets;
-using UnityEngine;
 
 namespace VoidBreach.Mission
 {

@@ -1,5 +1,4 @@
 // Stand-in for BepInEx's logging (BepInEx.Logging), written for this plug-in's own use.
-using System;
 using System.Collections.Generic;
 
 namespace BepInEx.Logging
@@ -29,7 +28,6 @@ namespace BepInEx.Logging
     public static class Logger
     {
         public static readonly List<string> Lines = new List<string>();
-        public static bool Echo;
 
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
@@ -37,7 +35,6 @@ namespace BepInEx.Logging
         {
             string line = $"[{level,-7}: {source}] {data}";
             Lines.Add(line);
-            if (Echo) Console.Out.WriteLine(line);
         }
     }
 }

@@ -15,11 +15,8 @@ namespace FMOD
     [Flags]
     public enum MODE : uint
     {
-        DEFAULT = 0x0,
-        LOOP_OFF = 0x1,
         LOOP_NORMAL = 0x2,
         _2D = 0x8,
-        _3D = 0x10,
         CREATESTREAM = 0x80
     }
 

@@ -28,12 +28,10 @@ namespace FMODUnity
     {
         public float Value;
         public float Applied;
-        public int Triggered;
 
         public void TriggerParameters()
         {
             Applied = Value;
-            Triggered++;
         }
     }
 }

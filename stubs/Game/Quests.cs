@@ -1,5 +1,4 @@
 // Stand-in for the game's quest generation (Gameplay.Quests), written for this plug-in.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CG.Game.Scenarios;
 
@@ -7,8 +6,6 @@ namespace Gameplay.Quests
 {
     public class ObjectiveLogic
     {
-        public Objective Objective;
-        public List<Classifier> Classifiers;
     }
 
     public static class QuestGeneratorUtils
@@ -16,7 +13,7 @@ namespace Gameplay.Quests
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static ObjectiveLogic CreateObjectiveLogic(Objective obj)
         {
-            ObjectiveLogic logic = new ObjectiveLogic { Objective = obj, Classifiers = obj.Classifiers };
+            ObjectiveLogic logic = new ObjectiveLogic();
             foreach (Classifier classifier in obj.Classifiers)
                 classifier.IsActive = true;
             return logic;

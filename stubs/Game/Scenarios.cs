@@ -32,7 +32,6 @@ namespace CG.Game.Scenarios
 
     public class TriggerCondition
     {
-        public string Name;
     }
 
     public class Classifier
@@ -62,7 +61,7 @@ namespace CG.Game.Scenarios
             {
                 Id = Id,
                 ClassifierOwner = ClassifierOwner,
-                TriggerCondition = new TriggerCondition { Name = TriggerCondition?.Name },
+                TriggerCondition = new TriggerCondition(),
                 Actions = Actions.ConvertAll(a => a.Copy())
             };
         }
@@ -121,8 +120,8 @@ namespace CG.Game.Scenarios
         {
             ObjectiveAsset asset = MainObjectives[index].Load();
             Objective obj = new Objective(asset);
-            ObjectiveLogic logic = QuestGeneratorUtils.CreateObjectiveLogic(obj);
-            sector.SectorObjective = new GameSessionSectorObjective { Objective = obj, Logic = logic };
+            QuestGeneratorUtils.CreateObjectiveLogic(obj);
+            sector.SectorObjective = new GameSessionSectorObjective { Objective = obj };
             return obj;
         }
     }

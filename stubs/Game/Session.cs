@@ -1,7 +1,6 @@
 // Stand-in for the game's session (ClientGame, the player ship, sectors), written for this plug-in.
 using CG.Game.Scenarios;
 using CG.Space;
-using Gameplay.Quests;
 using UnityEngine;
 
 namespace CG
@@ -39,6 +38,5 @@ namespace CG.Space
     public class GameSessionSectorObjective
     {
         public Objective Objective;
-        public ObjectiveLogic Logic;
     }
 }

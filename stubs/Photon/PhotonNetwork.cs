@@ -9,7 +9,6 @@ namespace Photon.Pun
         public static bool InRoom { get; set; }
         public static bool IsMasterClient { get; set; }
         public static Player MasterClient { get; set; }
-        public static Player LocalPlayer { get; set; } = new Player(1, false);
     }
 
     public class PhotonView : MonoBehaviour

@@ -3,20 +3,16 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte
     {
-        Others = 0,
-        All = 1,
-        MasterClient = 2
+        Others = 0
     }
 
     public class Player
     {
         public Player(int actorNumber, bool isMasterClient)
         {
-            ActorNumber = actorNumber;
             IsMasterClient = isMasterClient;
         }
 
-        public int ActorNumber { get; }
         public bool IsMasterClient { get; }
     }
 }

@@ -13,7 +13,6 @@ namespace VoidGuns
         public int Id { get; internal set; }
         public string Kind { get; internal set; }
         public Vector3 Position { get; internal set; }
-        public Quaternion Rotation { get; internal set; }
         public float Health { get; internal set; }
         public float Max { get; internal set; }
     }
@@ -44,7 +43,7 @@ namespace VoidGuns
         {
             if (!IsHost || kind == null || !maxHealth.TryGetValue(kind, out float max)) return -1;
             int id = nextId++;
-            enemies[id] = new Enemy { Id = id, Kind = kind, Position = position, Rotation = rotation, Health = max, Max = max };
+            enemies[id] = new Enemy { Id = id, Kind = kind, Position = position, Health = max, Max = max };
             return id;
         }
 

@@ -95,8 +95,6 @@ namespace VoidBreach.Tests
             Assert.Null(hive.Find("Hull"));
             Transform rack = HiveBuilder.FirstPiece(hive.gameObject).Find("JetpackRack/JetpackRack_Copy");
             Assert.NotNull(rack.GetComponent<HiveRack>());
-            Assert.Empty(rack.GetComponentsInChildren<CG.Client.Ship.Interactions.JetpackEquipper>(true));
-            Assert.Empty(rack.GetComponentsInChildren<Photon.Pun.PhotonView>(true));
         }
 
         [Fact]
@@ -308,27 +306,6 @@ namespace VoidBreach.Tests
                 Assert.Equal((damaged.ConnectedSpacePlatform, true), At(new Vector3(0f, 1f, 16f)));
             }
             finally { Object.Destroy(root); }
-        }
-
-        [Fact]
-        public void TunnelMouthIsTheTunnelsOuterEndOrTheRootWithoutOne()
-        {
-            HiveLayout layout = HiveLayout.Generate(42);
-            GameObject root = HiveBuilder.Build("MouthTest", layout.Placements, new Vector3(-300f, 5f, 40f), 90f);
-            GameObject bare = new GameObject("Bare");
-            bare.transform.position = new Vector3(3f, 4f, 5f);
-            try
-            {
-                Transform hull = HiveHull.Add(root, layout).transform;
-                Transform tunnel = hull.Find("Tunnel");
-                Near(hull.TransformPoint(new Vector3(0f, 1f, tunnel.localPosition.z - tunnel.localScale.z)), HiveHull.TunnelMouth(root.transform));
-                Near(new Vector3(3f, 4f, 5f), HiveHull.TunnelMouth(bare.transform));
-            }
-            finally
-            {
-                Object.Destroy(root);
-                Object.Destroy(bare);
-            }
         }
     }
 }

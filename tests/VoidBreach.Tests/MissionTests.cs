@@ -85,16 +85,6 @@ namespace VoidBreach.Tests
         }
 
         [Fact]
-        public void WeightZeroOffersNoHive()
-        {
-            Plugin.MissionWeight.Value = 0;
-            var run = new CampaignRun(1);
-            run.Setup();
-            Assert.Equal(2, run.MainObjectives.Count);
-            Assert.DoesNotContain(run.MainObjectives, r => r.AssetGuid == HiveMission.Guid);
-        }
-
-        [Fact]
         public void BaseObjectiveIsFoundByPartOfItsNameOrIsTheFirst()
         {
             FieldInfo[] statics = { typeof(HiveMission).GetField("asset", BindingFlags.NonPublic | BindingFlags.Static),

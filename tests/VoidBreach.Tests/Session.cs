@@ -22,8 +22,7 @@ namespace VoidBreach.Tests
 
         static Session()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "voidbreach-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(dir);
+            string dir = AppContext.BaseDirectory;
             BepInEx.Paths.ConfigPath = dir;
             File.WriteAllText(Path.Combine(dir, "VoidBreach.cfg"), EarlierConfig);
             World.Build();

@@ -17,8 +17,6 @@ namespace UnityEngine
             set => go.tag = value;
         }
 
-        public bool CompareTag(string tag) => go.tag == tag;
-
         public Component GetComponent(Type type) => go.GetComponent(type);
 
         public T GetComponent<T>() => go.GetComponent<T>();

@@ -5,23 +5,12 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft,
-        UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleCenter
     }
 
     public enum FontStyle
     {
-        Normal,
-        Bold,
-        Italic,
-        BoldAndItalic
+        Bold
     }
 
     public class GUIStyleState
@@ -67,8 +56,6 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
 
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
 
         public static void Label(Rect position, string text, GUIStyle style) => Labels.Add((text, position, style.normal.textColor));
 

@@ -24,11 +24,6 @@ namespace UnityEngine
             live.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
@@ -49,8 +44,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {

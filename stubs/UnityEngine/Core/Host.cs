@@ -19,12 +19,10 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
-        public static float timeScale { get; set; } = 1f;
-
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             now += deltaTime;
             unscaledNow += dt;
             frameCount++;

@@ -16,12 +16,9 @@ namespace UnityEngine.InputSystem
 
     public class KeyControl
     {
-        internal KeyControl(Key key)
+        internal KeyControl()
         {
-            keyCode = key;
         }
-
-        public Key keyCode { get; }
 
         public bool isPressed { get; internal set; }
     }
@@ -36,7 +33,7 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                if (!keys.TryGetValue(key, out var control)) keys[key] = control = new KeyControl(key);
+                if (!keys.TryGetValue(key, out var control)) keys[key] = control = new KeyControl();
                 return control;
             }
         }

@@ -95,17 +95,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) routine.done = true;
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in Host.coroutines)
-                if (co.owner == this && co.stack.Count > 0 && co.Bottom == routine) co.done = true;
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in Host.coroutines)
@@ -141,7 +130,5 @@ namespace UnityEngine
             this.owner = owner;
             stack.Add(routine);
         }
-
-        internal IEnumerator Bottom => stack[0];
     }
 }

@@ -91,18 +91,6 @@ namespace UnityEngine
             var all = FindObjectsOfType<T>();
             return all.Length > 0 ? all[0] : null;
         }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            var found = new List<Object>();
-            foreach (var go in GameObject.live)
-            {
-                if (!go.activeInHierarchy) continue;
-                foreach (var c in go.components)
-                    if (type.IsInstanceOfType(c) && !c.destroyed) found.Add(c);
-            }
-            return found.ToArray();
-        }
     }
 
     public class ScriptableObject : Object

@@ -11,8 +11,6 @@ namespace UnityEngine
 
         public static void Register(string path, Object asset) => assets[path] = asset;
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
         public static Object Load(string path, Type systemTypeInstance) => ResourcesAPI.ActiveAPI.Load(path, systemTypeInstance);
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;

@@ -1,7 +1,7 @@
 // Stand-in for HDRP's light data (UnityEngine.Rendering.HighDefinition), written for this plug-in's own use.
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+    public enum LightUnit { Lumen }
 
     public class HDAdditionalLightData : MonoBehaviour
     {

@@ -85,20 +85,5 @@ namespace UnityEngine
         }
 
         public void RecalculateTangents() { }
-
-        internal Mesh Copy()
-        {
-            var copy = new Mesh
-            {
-                name = name,
-                indexFormat = indexFormat,
-                bounds = bounds,
-                vertexArray = (Vector3[])vertexArray.Clone(),
-                normalArray = (Vector3[])normalArray.Clone(),
-                uvArray = (Vector2[])uvArray.Clone()
-            };
-            copy.submeshes = submeshes.ConvertAll(s => (int[])s.Clone());
-            return copy;
-        }
     }
 }

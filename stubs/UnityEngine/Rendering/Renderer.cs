@@ -5,59 +5,25 @@ namespace UnityEngine
 {
     public sealed class MeshFilter : Component
     {
-        private bool instanced;
-
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (!instanced)
-                {
-                    sharedMesh = sharedMesh != null ? sharedMesh.Copy() : new Mesh();
-                    instanced = true;
-                }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; instanced = true; }
-        }
     }
 
     public class Renderer : Component
     {
         private Material[] materials = new Material[0];
-        private bool instanced;
 
-        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 
         public Material[] sharedMaterials
         {
             get => (Material[])materials.Clone();
-            set { materials = value == null ? new Material[0] : (Material[])value.Clone(); instanced = false; }
+            set { materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         }
 
         public Material sharedMaterial
         {
             get => materials.Length > 0 ? materials[0] : null;
             set => sharedMaterials = new[] { value };
-        }
-
-        public Material material
-        {
-            get
-            {
-                if (!instanced && sharedMaterial != null)
-                {
-                    Material copy = new Material(sharedMaterial);
-                    copy.name = sharedMaterial.name + " (Instance)";
-                    materials[0] = copy;
-                    instanced = true;
-                }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
         }
 
         public Bounds bounds
