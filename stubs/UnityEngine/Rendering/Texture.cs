@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         private static Texture2D white;
-        private byte[] image;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
 
@@ -23,7 +22,6 @@ namespace UnityEngine
 
         public bool LoadImage(byte[] data)
         {
-            image = data;
             return true;
         }
 
