@@ -72,7 +72,7 @@ namespace Example
 
             GameObject audio = new GameObject("Audio");
             audio.AddComponent<SnapshotController>().InSpaceParameterTrigger = audio.AddComponent<StudioGlobalParameterTrigger>();
-            RuntimeManager.AddBank("Master", ("event:/Hive/Siren", true), ("event:/Hive/Explosion", true));
+            RuntimeManager.AddBank("Master", ("event:/Hive/Siren", false), ("event:/Hive/Explosion", true));
 
             Offer("Objective_Salvage", "Salvage Run", "1111111111111111aaaaaaaaaaaaaaaa");
             Offer("Objective_Bounty", "Bounty Hunt", "2222222222222222bbbbbbbbbbbbbbbb");

@@ -75,8 +75,9 @@ namespace VoidBreach.Hive
                 LogCandidates("siren", "sanction", "bomb", "calamity", "klaxon");
             }
 
-            // Pitch 1.5 sets the siren apart from the same event played elsewhere.
-            PlayKeys(SirenKeys, at, 1f, 0f, 1.5f);
+            // Pitch 1.5 sets the siren apart from the same event played elsewhere. A looping siren
+            // is stopped after 4 s, the shortest time between two sirens.
+            PlayKeys(SirenKeys, at, 1f, 4f, 1.5f);
         }
 
         private static void LogCandidates(params string[] words)

@@ -87,7 +87,7 @@ namespace VoidBreach.Hive
         public bool FightFor(Vector3 at)
         {
             // The 40 m reach counts only while the door is locked.
-            return door != null && door.Locked && (Inside(at) || Vector3.Distance(at, core.position) < 40f);
+            return Inside(at) || door != null && door.Locked && Vector3.Distance(at, core.position) < 40f;
         }
 
         private bool Has(int x, int z) => coreDef.cells.Exists(c => c[0] == x && c[1] == z);

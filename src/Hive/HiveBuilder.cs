@@ -409,14 +409,18 @@ namespace VoidBreach.Hive
             RoomColliderType.SetValue(room, ColliderType.Box);
             RoomCenter.SetValue(room, center);
             RoomSize.SetValue(room, size);
-            // Bounds are in world space, so the transform must be in place before this runs.
-            RoomBounds.SetValue(room, new Bounds(room.transform.TransformPoint(center), size));
+            // Bounds are in world space, so the transform must be in place before this runs; a
+            // turned box's bounds hold each of its axes as turned into the world.
+            Vector3 x = room.transform.TransformVector(Vector3.right * size.x), y = room.transform.TransformVector(Vector3.up * size.y), z = room.transform.TransformVector(Vector3.forward * size.z);
+            RoomBounds.SetValue(room, new Bounds(room.transform.TransformPoint(center), new Vector3(
+                Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z))));
             RoomVolume.SetValue(room, size.x * size.y * size.z);
         }
 
         /// <summary>One lamp under the ceiling of each cell of the piece.</summary>
         private static void AddLights(Transform piece, KitCatalog.PieceDef def)
         {
+            if (def.cells == null) return;
             // Tinted towards the glow colour in styled hives, warm white otherwise.
             Color lamp = Plugin.HollowStyle.Value ? Color.Lerp(Plugin.GlowColor.Value, Color.white, HiveBuilder.ShaftMargin) : new Color(1.0f, 0.95f, 0.85f);
 

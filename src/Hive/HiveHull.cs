@@ -104,12 +104,11 @@ namespace VoidBreach.Hive
             GameObject bands = new GameObject("Bands");
             bands.transform.SetParent(wall.transform, false);
             // The extra 0.06 m sets the bands just outside the wall so the two surfaces do not
-            // z-fight. The last argument must be exactly the first height so that
-            // Mathf.Approximately in Bands matches it.
+            // z-fight. The last argument is the top of the wall's opening, as Cylinder cuts it.
             bands.AddComponent<MeshFilter>().sharedMesh = Bands(radius + 0.06f, new[]
             {
                 bottom + 2f, (bottom + top) / 2, top - 2f
-            }, 0.35f, openingAngle, openingHalf, bottom + 2f);
+            }, 0.35f, openingAngle, openingHalf, Mathf.Min(OpeningTop, top - 1f));
             bands.AddComponent<MeshRenderer>().sharedMaterial = KitCatalog.GlowMaterial(Plugin.GlowColor.Value);
 
             AddCaps(hull.transform, centre, radius, bottom, top);
@@ -324,7 +323,7 @@ namespace VoidBreach.Hive
 
         /// <summary>Ring bands — each a thin quad ring on the cylinder, with its opening break.</summary>
         private static Mesh Bands(float radius, float[] heights, float thickness, float openingAngle,
-            float openingHalf, float openingBand)
+            float openingHalf, float openingTop)
         {
             List<Vector3> vertices = new List<Vector3>();
             List<int> triangles = new List<int>();
@@ -333,9 +332,9 @@ namespace VoidBreach.Hive
                 for (int i = 0; i < Segments; i++)
                 {
                     float a0 = i * Mathf.PI * 2f / Segments, a1 = (i + 1) * Mathf.PI * 2f / Segments;
-                    // Only the band at openingBand breaks for the doorway. The other bands run
+                    // A band reaching below openingTop breaks for the doorway. The bands above run
                     // across it.
-                    if (Mathf.Approximately(height, openingBand)
+                    if (height - thickness / 2f < openingTop
                         && AngleNear((a0 + a1) / 2f, openingAngle, openingHalf + Mathf.Deg2Rad * 2.5f))
                     {
                         continue;

@@ -598,13 +598,17 @@ internal class HiveLayout
 	// whether a core footprint can still get in once the adapter has been placed
 	bool CoreFitsAfter(Kind core, (Vector3Int, string) frame, Foot adapter)
 	{
-		// The adapter isn't placed yet, so its cells and reserved cells are treated as taken by
-		// hand before Fits is asked.
+		// The adapter isn't placed yet, so its cells and reserved cells are treated as taken, and
+		// the faces the core puts against it checked, by hand before Fits is asked.
 		var taken = new HashSet<Vector3Int>(adapter.Cells.Concat(adapter.Reserved));
 		foreach (var (kind, anchor, turns) in CoreSpots(core, frame))
 		{
 			var foot = Footprint(kind, anchor, turns);
 			if (foot.Cells.Any(taken.Contains) || foot.Reserved.Any(adapter.Cells.Contains))
+				continue;
+			if (foot.Cells.Any(c => Horizontal.Any(d => adapter.Cells.Contains(Next(c, d))
+					&& (foot.Sockets.Contains((c, d)) != adapter.Sockets.Contains((Next(c, d), Placement.Opposite(d)))
+						|| foot.Doors.Contains((c, d)) != adapter.Doors.Contains((Next(c, d), Placement.Opposite(d)))))))
 				continue;
 			if (Fits(foot))
 				return true;

@@ -87,6 +87,7 @@ namespace VoidBreach.Hive
                         // Started paused so the volume can be set before anything is heard.
                         if (FMODUnity.RuntimeManager.CoreSystem.playSound(Sound, master, true, out Channel) != FMOD.RESULT.OK) return;
                     }
+                    Channel.setVolume(Volume * level);
                     Channel.setPaused(false);
                     Playing = true;
                 }

@@ -96,7 +96,7 @@ namespace VoidBreach.Hive
                 // A piece that failed to load adds no cells and no sockets, so its neighbours may
                 // report openings into space.
                 if (p.Piece == null) continue;
-                foreach (var c in p.Piece.cells)
+                foreach (var c in p.Piece.cells ?? new List<int[]>())
                 {
                     var v = p.CellOf(c);
                     // The deck goes in y, so pieces on different decks never clash over the same

@@ -238,6 +238,8 @@ namespace VoidBreach.Tests
                 crew[1].Locomotion.SetZonedSpacePlatform(World.Ship.GetComponent<MovingSpacePlatform>());
                 Host.Run(1.1f);
                 Assert.True(HiveSelfDestruct.Escaped);
+                // the looping siren is stopped before it is let go
+                Assert.True(siren.Stopped && siren.Released);
 
                 // at zero: explosions, whoever is still inside dies, and the hive goes 2.5 s later
                 Session.Chat("/breach tp core");

@@ -76,6 +76,10 @@ namespace VoidBreach.Tests
                 reply = Session.Chat("/breach test 42");
                 Assert.Matches(@"cells per deck \d+/\d+, .*relays on decks \d, no zero-g section", reply);
                 Assert.Equal(1, Count(Hive(), "PowerRelay"));
+                // the middle lighting band of two decks breaks for the doorway too
+                Transform wall = Hive().Find("Hull/Wall");
+                Assert.DoesNotContain(wall.Find("Bands").GetComponent<MeshFilter>().sharedMesh.vertices,
+                    v => Mathf.Abs(v.x + wall.localPosition.x) < HiveHull.TunnelHalfWidth && v.z < 0f && v.y < 8.5f);
             }
             finally
             {
@@ -95,6 +99,13 @@ namespace VoidBreach.Tests
             Assert.Null(hive.Find("Hull"));
             Transform rack = HiveBuilder.FirstPiece(hive.gameObject).Find("JetpackRack/JetpackRack_Copy");
             Assert.NotNull(rack.GetComponent<HiveRack>());
+
+            // a piece listed without cells is built without its room, shell and lights
+            KitCatalog.PieceDef end = KitCatalog.Get("Hall_End");
+            List<int[]> cells = end.cells;
+            end.cells = null;
+            try { Assert.StartsWith("/breach test: the basic test hive", Session.Chat("/breach test basic")); }
+            finally { end.cells = cells; }
         }
 
         [Fact]
@@ -287,6 +298,13 @@ namespace VoidBreach.Tests
                 Assert.Same(pieces, deck.RoomCollectionParent);
                 Assert.Equal(9, deck.Rooms.Length);
                 Assert.All(deck.Rooms, r => Assert.False(r.transform.IsChildOf(pieces.GetChild(3))));
+                // the ship is turned a quarter, so each room's world bounds are too
+                FieldInfo bounds = typeof(Room).GetField("_bounds", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.All(deck.Rooms, r =>
+                {
+                    Vector3 size = r.GetComponent<BoxCollider>().size;
+                    Near(new Vector3(size.z, size.y, size.x), ((Bounds)bounds.GetValue(r)).size);
+                });
                 RoomCollection shafts = root.transform.Find("Shafts").GetComponent<RoomCollection>();
                 Assert.Single(shafts.Rooms);
                 RoomCollection damaged = root.transform.Find("Damaged").GetComponent<RoomCollection>();

@@ -88,7 +88,7 @@ namespace UnityEngine
             return Divide(Quaternion.Inverse(localRotation) * (p - localPosition), localScale);
         }
 
-        internal Vector3 TransformVector(Vector3 vector)
+        public Vector3 TransformVector(Vector3 vector)
         {
             var v = localRotation * Vector3.Scale(localScale, vector);
             return m_Parent == null ? v : m_Parent.TransformVector(v);
