@@ -14,7 +14,7 @@ using VoidBreach.Mission;
 namespace VoidBreach
 {
     // Generated HOLLOW hive ships to board and fight through, with Void Guns' enemies, turrets and Warden.
-    [BepInPlugin("VoidBreach", "Void Breach", "0.1.1")]
+    [BepInPlugin(MyPluginInfo.GUID, MyPluginInfo.Name, MyPluginInfo.Version)]
     [BepInDependency("VoidCrewModdingTeam.VoidManager", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("VoidGuns", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
@@ -224,7 +224,7 @@ namespace VoidBreach
             GiveWardenModel();
             HiveSelfDestruct.Hook();
 
-            Harmony harmony = new Harmony("VoidBreach");
+            Harmony harmony = new Harmony(MyPluginInfo.GUID);
             int patched = 0;
             int failed = 0;
             // Each [HarmonyPatch] class is patched on its own instead of with PatchAll. One class
@@ -249,7 +249,7 @@ namespace VoidBreach
                 }
             }
 
-            Log.LogInfo("Void Breach" + " " + "0.1.1" + " loaded (" + patched + " patches" +
+            Log.LogInfo(MyPluginInfo.Name + " " + MyPluginInfo.Version + " loaded (" + patched + " patches" +
                         (failed > 0 ? ", " + failed + " FAILED" : "") + ")");
         }
 

@@ -15,7 +15,7 @@ namespace VoidBreach.Hive
         internal static void State(int seed, int state)
         {
             if (PhotonNetwork.InRoom)
-                Send("VoidBreach", GetIdentifier(typeof(HiveArenaMessage)), ReceiverGroup.Others, new object[] { seed, state }, true);
+                Send(MyPluginInfo.GUID, GetIdentifier(typeof(HiveArenaMessage)), ReceiverGroup.Others, new object[] { seed, state }, true);
         }
 
         public override void Handle(object[] arguments, Player sender)

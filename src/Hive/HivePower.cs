@@ -462,12 +462,12 @@ namespace VoidBreach.Hive
         /// <summary>Kind 1 asks the host for a bit (30 for the airlock, else a relay's index); kind 2 is the host's resulting mask.</summary>
         internal static void Ask(int seed, int index)
         {
-            Send("VoidBreach", GetIdentifier(typeof(HivePowerMessage)), PhotonNetwork.MasterClient, new object[] { 1, seed, index }, true);
+            Send(MyPluginInfo.GUID, GetIdentifier(typeof(HivePowerMessage)), PhotonNetwork.MasterClient, new object[] { 1, seed, index }, true);
         }
 
         internal static void State(int seed, int mask)
         {
-            if (PhotonNetwork.InRoom) Send("VoidBreach", GetIdentifier(typeof(HivePowerMessage)), Photon.Realtime.ReceiverGroup.Others, new object[] { 2, seed, mask }, true);
+            if (PhotonNetwork.InRoom) Send(MyPluginInfo.GUID, GetIdentifier(typeof(HivePowerMessage)), Photon.Realtime.ReceiverGroup.Others, new object[] { 2, seed, mask }, true);
         }
 
         public override void Handle(object[] arguments, Photon.Realtime.Player sender)

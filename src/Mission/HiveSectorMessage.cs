@@ -15,7 +15,7 @@ namespace VoidBreach.Mission
 
             // Kind 0 in slot 0 marks a build; Handle rejects anything else, so the order of these
             // seven values must match it.
-            Send("VoidBreach", GetIdentifier(typeof(HiveSectorMessage)), ReceiverGroup.Others,
+            Send(MyPluginInfo.GUID, GetIdentifier(typeof(HiveSectorMessage)), ReceiverGroup.Others,
                 new object[] { 0, sectorId, at.x, at.y, at.z, yaw, seed }, true);
         }
 
