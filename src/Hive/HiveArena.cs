@@ -95,8 +95,8 @@ namespace VoidBreach.Hive
         private bool InCell(Vector3 local, int[] c)
         {
             // Cells are 8 units square, centred on their index times 8.
-            float x = local.x - c[0] * 8f;
-            float z = local.z - c[1] * 8f;
+            float x = local.x - c[0] * KitCatalog.Grid;
+            float z = local.z - c[1] * KitCatalog.Grid;
             float px = Edge(c, 1, 0, "+x");
             float nx = Edge(c, -1, 0, "-x");
             float pz = Edge(c, 0, 1, "+z");
@@ -225,7 +225,7 @@ namespace VoidBreach.Hive
             get
             {
                 var sum = Vector3.zero;
-                foreach (var c in coreDef.cells) sum += new Vector3(c[0] * 8f, 0f, c[1] * 8f);
+                foreach (var c in coreDef.cells) sum += new Vector3(c[0] * KitCatalog.Grid, 0f, c[1] * KitCatalog.Grid);
                 // Averaged in core space then turned to world; Max keeps an empty cell list from
                 // dividing by zero.
                 return core.TransformPoint(sum / Mathf.Max(1, coreDef.cells.Count));

@@ -78,7 +78,7 @@ namespace VoidBreach.Hive
             // Beyond 200 metres from the hive the router answers null, leaving Void Guns' own
             // pathing in charge. The this == null test catches a destroyed component whose
             // delegate is still registered.
-            if (this == null || pieces == null || (from - pieces.position).sqrMagnitude > 200f * 200f) return null;
+            if (this == null || pieces == null || (from - pieces.position).sqrMagnitude > Range * Range) return null;
             // Deck is the y of the cell, so a.y != b.y means the points are on different decks.
             // Routing never crosses decks.
             if (!CellAt(from, out var a, out var local) || !CellAt(to, out var b, out _) || a == b || a.y != b.y) return null;
@@ -95,8 +95,7 @@ namespace VoidBreach.Hive
                     // When the next cell holds 'to', a waypoint would only pull the enemy off its
                     // straight line to the target.
                     if (n == b) return null;
-                    var s = 8f;
-                    return pieces.TransformPoint(new Vector3(n.x * s, local.y, n.z * s));
+                    return pieces.TransformPoint(new Vector3(n.x * KitCatalog.Grid, local.y, n.z * KitCatalog.Grid));
                 }
             }
             return null;
@@ -105,10 +104,10 @@ namespace VoidBreach.Hive
         private bool CellAt(Vector3 world, out Vector3Int cell, out Vector3 local)
         {
             local = pieces.InverseTransformPoint(world);
-            var s = 8f;
+            var s = KitCatalog.Grid;
             // Floor is -0.4, so deck 0 runs from y -0.4 to 7.6, and y 7.6 already counts as deck
             // 1.
-            var deck = Mathf.FloorToInt((local.y - Floor) / 8f);
+            var deck = Mathf.FloorToInt((local.y - Floor) / HiveBuilder.DeckHeight);
             // Cells are 8 metres wide and centred on multiples of 8. A local x of 11.9 rounds to
             // cell 1, and 12.1 rounds to cell 2.
             cell = new Vector3Int(Mathf.RoundToInt(local.x / s), deck, Mathf.RoundToInt(local.z / s));
@@ -166,8 +165,8 @@ namespace VoidBreach.Hive
             if (this == null || pieces == null) return null;
             if ((world - pieces.position).sqrMagnitude > Range * Range) return null;
             var local = pieces.InverseTransformPoint(world);
-            var s = 8f;
-            var deckHeight = 8f;
+            var s = KitCatalog.Grid;
+            var deckHeight = HiveBuilder.DeckHeight;
             var deck = Mathf.FloorToInt((local.y - Floor) / deckHeight);
             var x = Mathf.RoundToInt(local.x / s);
             var z = Mathf.RoundToInt(local.z / s);

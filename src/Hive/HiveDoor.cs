@@ -38,7 +38,7 @@ namespace VoidBreach.Hive
             go.transform.SetParent(piece, false);
             // The door sits at the socket's cell centre, pushed out by the doorway depth along the
             // socket's direction.
-            go.transform.localPosition = new Vector3(socket.cell[0] * 8f, 0, socket.cell[1] * 8f) + outward * dw.depth;
+            go.transform.localPosition = new Vector3(socket.cell[0] * KitCatalog.Grid, 0, socket.cell[1] * KitCatalog.Grid) + outward * dw.depth;
             go.transform.localRotation = Quaternion.LookRotation(outward, Vector3.up);
             var door = go.AddComponent<HiveDoor>();
             door.height = dw.height;

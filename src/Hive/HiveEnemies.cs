@@ -167,8 +167,8 @@ namespace VoidBreach.Hive
             if (local.y < -2 || local.y > 9) return false;
             foreach (var cell in zone.Def.cells)
             {
-                var dx = local.x - cell[0] * 8;
-                var dz = local.z - cell[1] * 8;
+                var dx = local.x - cell[0] * KitCatalog.Grid;
+                var dz = local.z - cell[1] * KitCatalog.Grid;
                 if (dx * dx + dz * dz < range * range) return true;
             }
             return false;
@@ -220,7 +220,7 @@ namespace VoidBreach.Hive
                 var x = (float)(random.NextDouble() * 5.6 - 2.8);   // inside the 5.6 tube
                 var z = (float)(random.NextDouble() * 5.6 - 2.8);
                 var h = kind == "sentry" ? 2f : 0.3f;
-                var pos = piece.TransformPoint(new Vector3(cell[0] * 8f + x, h, cell[1] * 8f + z));
+                var pos = piece.TransformPoint(new Vector3(cell[0] * KitCatalog.Grid + x, h, cell[1] * KitCatalog.Grid + z));
                 // A spot next to the relay uses a try without being considered. If all 30 tries
                 // hit it, bestDist stays -1 and nothing spawns.
                 if (NearRelay(piece, pos)) continue;
@@ -246,7 +246,7 @@ namespace VoidBreach.Hive
         private int SpawnWarden(Transform piece, KitCatalog.PieceDef def)
         {
             var centre = Vector3.zero;
-            foreach (var cell in def.cells) centre += new Vector3(cell[0] * 8f, 0f, cell[1] * 8f);
+            foreach (var cell in def.cells) centre += new Vector3(cell[0] * KitCatalog.Grid, 0f, cell[1] * KitCatalog.Grid);
             // The Max guards against dividing by zero for a piece with no cells.
             centre /= Mathf.Max(1, def.cells.Count);
             var at = piece.TransformPoint(centre + Vector3.up * 0.3f);
@@ -295,7 +295,7 @@ namespace VoidBreach.Hive
                 if (def?.cells == null || child.name.Contains("Ladder") || child == core) continue;
                 foreach (var cell in def.cells)
                 {
-                    var at = child.TransformPoint(new Vector3(cell[0] * 8f, 1f, cell[1] * 8f));
+                    var at = child.TransformPoint(new Vector3(cell[0] * KitCatalog.Grid, 1f, cell[1] * KitCatalog.Grid));
                     var d = Vector3.Distance(at, near);
                     // Cells are measured at 1 metre up. Only those 14 to 30 metres away and within
                     // 3 metres of height qualify.

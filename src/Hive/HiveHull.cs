@@ -64,8 +64,8 @@ namespace VoidBreach.Hive
                     Vector2Int world = placement.CellOf(cell);
                     // Cells are 8 m squares centred on cell index × 8, so each cell reaches 4 m
                     // either side of its centre.
-                    minX = Mathf.Min(minX, world.x * 8f - 4f); maxX = Mathf.Max(maxX, world.x * 8f + 4f);
-                    minY = Mathf.Min(minY, world.y * 8f - 4f); maxY = Mathf.Max(maxY, world.y * 8f + 4f);
+                    minX = Mathf.Min(minX, world.x * KitCatalog.Grid - 4f); maxX = Mathf.Max(maxX, world.x * KitCatalog.Grid + 4f);
+                    minY = Mathf.Min(minY, world.y * KitCatalog.Grid - 4f); maxY = Mathf.Max(maxY, world.y * KitCatalog.Grid + 4f);
                 }
             }
             Vector2 centre = new Vector2((minX + maxX) / 2f, (minY + maxY) / 2f);
@@ -75,7 +75,7 @@ namespace VoidBreach.Hive
             float radius = Margin + new Vector2(
                 Mathf.Max(maxX - centre.x, centre.x - minX), Mathf.Max(maxY - centre.y, centre.y - minY)).magnitude;
 
-            float bottom = -Below, top = layout.Decks * 8f + Above;
+            float bottom = -Below, top = layout.Decks * HiveBuilder.DeckHeight + Above;
 
             GameObject hull = new GameObject("Hull") { layer = PlatformLayer };
             hull.transform.SetParent(root.transform, false);
@@ -211,7 +211,7 @@ namespace VoidBreach.Hive
             => Mathf.Abs(Mathf.Repeat(a - b + Mathf.PI, Mathf.PI * 2f) - Mathf.PI) < within;
 
         private const float PylonLength = 2.2f;
-        private const float TurretOffset = 3.3000002f;  // out past the pylon
+        private const float TurretOffset = PylonLength * 1.5f;  // out past the pylon
 
         /// <summary>Turret mounts spaced round the wall, alternating between two heights; each spot is
         /// recorded on the hull's <see cref="HiveTurretSpots"/>.</summary>

@@ -47,7 +47,7 @@ internal class HiveLayout
 		var sockets = new HashSet<(Vector2Int, string)>(
 			piece.sockets.Select(s => (new Vector2Int(s.cell[0], s.cell[1]), s.dir)));
 
-		const float pitch = 8f;
+		const float pitch = KitCatalog.Grid;
 		const float near = pitch / 2f;
 		foreach (var cell in cells)
 		{

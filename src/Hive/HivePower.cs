@@ -163,8 +163,8 @@ namespace VoidBreach.Hive
 
             var point = new GameObject("PowerRelay") { layer = room.gameObject.layer };
             point.transform.SetParent(room, false);
-            point.transform.localPosition = new Vector3(cell[0] * 8f, 0f,
-                cell[1] * 8f + (def.cells.Count == 1 ? -1.5f : 0f));
+            point.transform.localPosition = new Vector3(cell[0] * KitCatalog.Grid, 0f,
+                cell[1] * KitCatalog.Grid + (def.cells.Count == 1 ? -1.5f : 0f));
 
             var pillar = GameObject.CreatePrimitive(PrimitiveType.Cube);
             pillar.name = "Pillar";
