@@ -422,7 +422,7 @@ namespace VoidBreach.Hive
         {
             if (def.cells == null) return;
             // Tinted towards the glow colour in styled hives, warm white otherwise.
-            Color lamp = Plugin.HollowStyle.Value ? Color.Lerp(Plugin.GlowColor.Value, Color.white, HiveBuilder.ShaftMargin) : new Color(1.0f, 0.95f, 0.85f);
+            Color lamp = Plugin.HollowStyle.Value ? Color.Lerp(Plugin.GlowColor.Value, Color.white, 0.35f) : new Color(1.0f, 0.95f, 0.85f);
 
             foreach (int[] c in def.cells)
             {

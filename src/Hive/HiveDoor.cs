@@ -58,7 +58,7 @@ namespace VoidBreach.Hive
             door.block.center = new Vector3(0, dw.height / 2, -0.09f);
             // The blocker is slightly wider than the doorway and 0.3 thick. Its centre at z -0.09
             // puts it a little inward of the door's origin.
-            door.block.size = new Vector3(dw.width + StripHeightBelowTop, dw.height, StripHeightBelowTop);
+            door.block.size = new Vector3(dw.width + 0.3f, dw.height, 0.3f);
 
             door.strips = new[]
             {

@@ -37,9 +37,6 @@ namespace VoidBreach.Hive
         Transform breachPanel;
         Renderer breachCore;
         bool breached;
-        /// <summary>
-        /// Also used as the screen margin for off-screen markers.
-        /// </summary>
         const float BreachNear = 40f;          // the hive counts as current from here
 
         int seed;
@@ -422,7 +419,7 @@ namespace VoidBreach.Hive
             bool behind = screen.z < 0f;
             var p = new Vector2(screen.x, Screen.height - screen.y);
 
-            const float margin = BreachNear;
+            const float margin = 40f;
             if (behind || p.x < margin || p.x > Screen.width - margin || p.y < margin || p.y > Screen.height - margin)
             {
                 var centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
