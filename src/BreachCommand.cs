@@ -1,5 +1,5 @@
 using VoidBreach.Hive;
-using Utilities = VoidManager.Utilities.Messaging;
+using VoidManager.Utilities;
 
 namespace VoidBreach
 {
@@ -28,7 +28,7 @@ namespace VoidBreach
             // "/breach info" and "/breach mission" always work; the others need [Debug] TestCommands.
             if (!Plugin.TestCommands.Value && sub != "info" && sub != "mission")
             {
-                Utilities.Echo("/breach " + sub + ": test commands are off ([Debug] TestCommands); use info or mission", true);
+                Messaging.Echo("/breach " + sub + ": test commands are off ([Debug] TestCommands); use info or mission", true);
                 return;
             }
             string response;
@@ -64,7 +64,7 @@ namespace VoidBreach
                     response = "use test, tp, warden, info, clear or mission";
                     break;
             }
-            Utilities.Echo("/breach " + sub + ": " + response, true);
+            Messaging.Echo("/breach " + sub + ": " + response, true);
         }
     }
 }

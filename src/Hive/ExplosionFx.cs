@@ -85,17 +85,17 @@ namespace VoidBreach.Hive
             var system = FMODUnity.RuntimeManager.StudioSystem;
             if (system.getBankList(out var banks) != RESULT.OK) return;
 
-            var found = new List<string>();
+            var paths = new List<string>();
             foreach (var bank in banks)
             {
                 if (bank.getEventList(out var evs) != RESULT.OK) continue;
                 foreach (var ev in evs)
                 {
                     if (ev.getPath(out string path) != RESULT.OK || path == null) continue;
-                    if (words.Any(w => path.ToLowerInvariant().Contains(w))) found.Add(path);
+                    if (words.Any(w => path.ToLowerInvariant().Contains(w))) paths.Add(path);
                 }
             }
-            Plugin.Log.LogInfo($"Void Breach: siren candidates: {string.Join(", ", found)}");
+            Plugin.Log.LogInfo($"Void Breach: siren candidates: {string.Join(", ", paths)}");
         }
 
         private static void PlayKeys(string keys, Vector3 at, float volume, float stopAfter, float pitch = 1f)
@@ -162,10 +162,10 @@ namespace VoidBreach.Hive
                     .OrderBy(e => { e.ev.isOneshot(out bool o); return o ? 0 : 1; })
                     .ThenBy(e => e.path.Length)
                     .First();
-                pick.ev.isOneshot(out bool os);
+                pick.ev.isOneshot(out bool oneShot);
                 Plugin.Log.LogInfo($"Void Breach: sound for \"{key}\": {pick.path}");
                 // looping is recorded so PlayKeys knows whether it must stop the instance.
-                return (true, pick.ev, !os);
+                return (true, pick.ev, !oneShot);
             }
 
             Plugin.Log.LogWarning($"Void Breach: no game sound for \"{keys}\"");

@@ -34,15 +34,15 @@ namespace VoidBreach.Hive
 
         public static HiveArena Add(GameObject root, HiveLayout layout, bool networked)
         {
-            var place = root.transform.Find("Pieces");
+            var pieces = root.transform.Find("Pieces");
             // No core, or a core index past the placed pieces, means no arena at all.
-            if (layout.CorePlacement < 0 || place == null || layout.CorePlacement >= place.childCount)
+            if (layout.CorePlacement < 0 || pieces == null || layout.CorePlacement >= pieces.childCount)
                 return null;
 
             var arena = root.AddComponent<HiveArena>();
             arena.seed = layout.Seed;
             arena.networked = networked;
-            arena.core = place.GetChild(layout.CorePlacement);
+            arena.core = pieces.GetChild(layout.CorePlacement);
             arena.coreDef = layout.Placements[layout.CorePlacement].Piece;
             arena.door = arena.core.GetComponentInChildren<HiveDoor>();
 
@@ -161,9 +161,9 @@ namespace VoidBreach.Hive
                 int players = Mathf.Max(1, HivePlayers.Living.Count);
                 if (players > 1 && VoidGunsApi.Health(wardenId, out float h, out float max))
                 {
-                    float scaled = max * (1f + Plugin.WardenPerExtraPlayer.Value * (players - 1));
-                    VoidGunsApi.SetHealth(wardenId, scaled, scaled);
-                    Plugin.Log.LogInfo($"Void Breach: the Warden's health {max:0} -> {scaled:0} for {players} players");
+                    float health = max * (1f + Plugin.WardenPerExtraPlayer.Value * (players - 1));
+                    VoidGunsApi.SetHealth(wardenId, health, health);
+                    Plugin.Log.LogInfo($"Void Breach: the Warden's health {max:0} -> {health:0} for {players} players");
                 }
             }
 
@@ -297,7 +297,7 @@ namespace VoidBreach.Hive
                 a.DrawBar();
         }
 
-        private static GUIStyle title, small;
+        private static GUIStyle title, large;
 
         private bool killedRaised;
 
@@ -310,13 +310,13 @@ namespace VoidBreach.Hive
             {
                 title = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontSize = 16, fontStyle = FontStyle.Bold };
                 // This label is bigger than the title it's copied from.
-                small = new GUIStyle(title) { fontSize = 20 };
+                large = new GUIStyle(title) { fontSize = 20 };
             }
 
             if (notice != null && Time.time < noticeUntil)
             {
                 Shadowed(new Rect(0, Screen.height * 0.28f, Screen.width, 30f), notice,
-                    phase == Phase.Won ? Plugin.GlowColor.Value : new Color(1f, 0.45f, 0.35f), small);
+                    phase == Phase.Won ? Plugin.GlowColor.Value : new Color(1f, 0.45f, 0.35f), large);
             }
 
             // the Warden's health, while you're in on the fight

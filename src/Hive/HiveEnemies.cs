@@ -99,10 +99,10 @@ namespace VoidBreach.Hive
 
         private int Scaled(int count, bool core = false)
         {
-            var extra = Mathf.Max(1, HivePlayers.Living.Count);
+            var players = Mathf.Max(1, HivePlayers.Living.Count);
             // For 3 players with PerExtraPlayer 0.5 and Amount 1, 4 planned gives 4 × 2 × 1 = 8.
             // The core skips Amount.
-            var scaled = count * (1 + Plugin.PerExtraPlayer.Value * (extra - 1)) * (core ? 1 : Plugin.Amount.Value);
+            var scaled = count * (1 + Plugin.PerExtraPlayer.Value * (players - 1)) * (core ? 1 : Plugin.Amount.Value);
             var whole = (int)Math.Floor(scaled);
             // The fraction becomes a chance of one more. A result of 2.3 gives 3 in 30% of cases.
             return whole + (random.NextDouble() < scaled - whole ? 1 : 0);

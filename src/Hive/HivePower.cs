@@ -345,34 +345,34 @@ namespace VoidBreach.Hive
 
             foreach (var hive in All) hive.DrawMarkers();
 
-            var hive2 = Current;
-            if (hive2 == null) return;
-            if (!hive2.breached)
+            var current = Current;
+            if (current == null) return;
+            if (!current.breached)
                 Shadowed(new Rect(0f, 18f, Screen.width, 26f), "AIRLOCK SEALED", new Color(1f, 0.45f, 0.35f));
-            else if (hive2.relays.Count > 0)
+            else if (current.relays.Count > 0)
             {
-                bool online = hive2.OnCount == hive2.relays.Count;
-                string line = online ? "CORE UNSEALED" : $"POWER RELAYS  {hive2.OnCount}/{hive2.relays.Count}    CORE SEALED";
+                bool online = current.OnCount == current.relays.Count;
+                string line = online ? "CORE UNSEALED" : $"POWER RELAYS  {current.OnCount}/{current.relays.Count}    CORE SEALED";
                 Shadowed(new Rect(0f, 18f, Screen.width, 26f), line, online ? Plugin.GlowColor.Value : new Color(1f, 0.45f, 0.35f));
             }
             var local = CG.Game.Player.LocalPlayer.Instance;
-            if (hive2.gravity != null && !hive2.gravity.On && local != null
-                && local.ZonedPlatform != null && local.ZonedPlatform.transform == hive2.gravity.transform)
+            if (current.gravity != null && !current.gravity.On && local != null
+                && local.ZonedPlatform != null && local.ZonedPlatform.transform == current.gravity.transform)
                 Shadowed(new Rect(0f, 46f, Screen.width, 24f), "GRAVITY FAILURE:  RESTORE THE MARKED RELAY", new Color(1f, 0.45f, 0.35f), small);
-            if (hive2.notice != null && Time.time < hive2.noticeUntil)
-                Shadowed(new Rect(0f, Screen.height * 0.28f, Screen.width, 30f), hive2.notice, Color.white);
+            if (current.notice != null && Time.time < current.noticeUntil)
+                Shadowed(new Rect(0f, Screen.height * 0.28f, Screen.width, 30f), current.notice, Color.white);
 
-            if (hive2.holding >= 0)
+            if (current.holding >= 0)
             {
                 const float barW = 260f, barH = 12f;
                 float bx = (Screen.width - barW) / 2f, by = Screen.height * 0.62f;
-                string what = hive2.holding == BreachBit ? "BREACH THE AIRLOCK" : "RESTORE POWER";
+                string what = current.holding == BreachBit ? "BREACH THE AIRLOCK" : "RESTORE POWER";
                 Shadowed(new Rect(0f, by - 30f, Screen.width, 26f), $"HOLD {Plugin.RelayKey.Value.ToString().ToUpperInvariant()} TO {what}", Color.white);
                 GUI.color = new Color(0f, 0f, 0f, 0.6f);
                 GUI.DrawTexture(new Rect(bx, by, barW, barH), Texture2D.whiteTexture);
                 GUI.color = Plugin.GlowColor.Value;
                 // Clamped so a hold time changed mid-hold never overfills the bar.
-                GUI.DrawTexture(new Rect(bx, by, barW * Mathf.Clamp01(hive2.hold / Plugin.RelayHoldTime.Value), barH), Texture2D.whiteTexture);
+                GUI.DrawTexture(new Rect(bx, by, barW * Mathf.Clamp01(current.hold / Plugin.RelayHoldTime.Value), barH), Texture2D.whiteTexture);
                 GUI.color = Color.white;
             }
         }
@@ -405,9 +405,9 @@ namespace VoidBreach.Hive
                 }
             if (coreDoor != null)
             {
-                bool sealed_ = coreDoor.Sealed;
-                Marker(camera, coreDoor.transform.position + Vector3.up * 3.5f, sealed_ ? "CORE (SEALED)" : "CORE",
-                    sealed_ ? new Color(1f, 0.45f, 0.35f) : Plugin.GlowColor.Value);
+                bool isSealed = coreDoor.Sealed;
+                Marker(camera, coreDoor.transform.position + Vector3.up * 3.5f, isSealed ? "CORE (SEALED)" : "CORE",
+                    isSealed ? new Color(1f, 0.45f, 0.35f) : Plugin.GlowColor.Value);
             }
         }
 

@@ -286,7 +286,7 @@ namespace VoidBreach.Hive
                 return false;
             }
 
-            var checked_ = 0;
+            var counted = 0;
             foreach (var p in HivePlayers.Living)
             {
                 if (p == null)
@@ -294,7 +294,7 @@ namespace VoidBreach.Hive
                     continue;
                 }
 
-                checked_++;
+                counted++;
                 var platform = p.ZonedPlatform != null ? p.ZonedPlatform.transform : null;
                 // A player counts as aboard when their platform's root is the ship's root. A null
                 // platform means that player is not aboard.
@@ -306,7 +306,7 @@ namespace VoidBreach.Hive
 
             // With no living humans counted, the result is false, so an empty crew never counts as
             // escaped.
-            return checked_ > 0;
+            return counted > 0;
         }
 
         /// <summary>

@@ -147,8 +147,8 @@ namespace VoidBreach.Hive
             // A key not listed in the manifest falls back to an untextured lit material.
             var def = manifest.materials.TryGetValue(key, out var d) ? d : new MaterialDef { kind = "lit" };
             var tex = LoadTexture(def.texture);
-            var holo = Plugin.HollowStyle.Value;
-            var phosphor = Plugin.GlowColor.Value;
+            var hollow = Plugin.HollowStyle.Value;
+            var glow = Plugin.GlowColor.Value;
 
             Material m;
             switch (def.kind)
@@ -156,7 +156,7 @@ namespace VoidBreach.Hive
                 case "screen":               // unlit, glowing in its own colour
                     {
                         m = new Material(Shader.Find("HDRP/Unlit"));
-                        var c = holo ? phosphor * Plugin.ScreenGlow.Value : Color.white;
+                        var c = hollow ? glow * Plugin.ScreenGlow.Value : Color.white;
                         m.SetColor("_UnlitColor", c);
                         if (tex != null)
                         {
@@ -169,13 +169,13 @@ namespace VoidBreach.Hive
                 case "glass":                // a dull tinted pane
                     {
                         m = new Material(Shader.Find("HDRP/Unlit"));
-                        m.SetColor("_UnlitColor", holo ? phosphor * 0.08f : new Color(0.12f, 0.16f, 0.2f));
+                        m.SetColor("_UnlitColor", hollow ? glow * 0.08f : new Color(0.12f, 0.16f, 0.2f));
                         break;
                     }
                 default:                     // everything else: lit, double-sided metal
                     {
                         m = new Material(Shader.Find("HDRP/Lit"));
-                        m.SetColor("_BaseColor", holo ? Plugin.HullTint.Value : Color.white);
+                        m.SetColor("_BaseColor", hollow ? Plugin.HullTint.Value : Color.white);
                         if (tex != null)
                         {
                             m.SetTexture("_BaseColorMap", tex);

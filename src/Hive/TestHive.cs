@@ -94,9 +94,9 @@ namespace VoidBreach.Hive
         public static string Warden()
         {
             // The test hive, or else the mission's hive.
-            var force = CurrentRoot != null ? CurrentRoot.GetComponent<HiveEnemies>() : null;
-            if (force == null) return "no generated hive: \"/breach test\" first, or go to a HOLLOW Hive sector";
-            return force.SpawnWardenNow();
+            var enemies = CurrentRoot != null ? CurrentRoot.GetComponent<HiveEnemies>() : null;
+            if (enemies == null) return "no generated hive: \"/breach test\" first, or go to a HOLLOW Hive sector";
+            return enemies.SpawnWardenNow();
         }
 
         /// <summary>
@@ -105,13 +105,13 @@ namespace VoidBreach.Hive
         public static string WardenHealth(float percent)
         {
             if (!VoidGuns.VoidGunsApi.IsHost) return "only the host can set the Warden's health";
-            var i = VoidGuns.VoidGunsApi.Find("warden");
-            if (i < 0 || !VoidGuns.VoidGunsApi.Health(i, out float current, out float max))
+            var id = VoidGuns.VoidGunsApi.Find("warden");
+            if (id < 0 || !VoidGuns.VoidGunsApi.Health(id, out float current, out float max))
                 return "no Warden: \"/breach warden\" first";
             // The percentage is clamped to 1..100, so the Warden can't be set to zero health
             // through this command; 150 becomes 100%.
             float fraction = Mathf.Clamp(percent, 1f, 100f) / 100f;
-            VoidGuns.VoidGunsApi.SetHealth(i, max * fraction, max);
+            VoidGuns.VoidGunsApi.SetHealth(id, max * fraction, max);
             return $"the Warden is at {(fraction * 100f):0}% ({max * fraction:0} of {max:0})";
         }
 
@@ -138,7 +138,7 @@ namespace VoidBreach.Hive
         /// </summary>
         public static string Teleport(string where = null)
         {
-            bool out_ = where == "out";
+            bool outside = where == "out";
             var player = LocalPlayer.Instance;
             var hive = CurrentRoot;
             if (player == null || hive == null)
@@ -147,7 +147,7 @@ namespace VoidBreach.Hive
                     : "no local player";
             // Checks run before the player is detached from any platform, so a failed command
             // leaves the player where they were.
-            if (out_ && hive.Find("Hull/Tunnel") == null) return "this hive has no airlock tunnel";
+            if (outside && hive.Find("Hull/Tunnel") == null) return "this hive has no airlock tunnel";
             var core = where == "core" ? Core(hive) : null;
             if (where == "core" && core == null) return "this hive has no core";
             var locomotion = player.Locomotion;
@@ -170,10 +170,10 @@ namespace VoidBreach.Hive
                     true, false, true);
                 return "inside the core's door";
             }
-            var spot = out_ ? HiveHull.TunnelMouth(hive)
+            var spot = outside ? HiveHull.TunnelMouth(hive)
                             : hive.TransformPoint(new Vector3(0f, 0.3f, -1f));
             locomotion.SetPositionAndRotation(spot, hive.rotation, true, false, true);
-            return out_ ? "at the airlock tunnel" : "inside the entrance";
+            return outside ? "at the airlock tunnel" : "inside the entrance";
         }
 
         public static string Clear()

@@ -16,7 +16,7 @@ namespace VoidBreach.Mission
             AccessTools.Method(typeof(Classifier), "OnTriggerConditionChanged");
 
         // The id of the last sector checked, so each hive sector is checked once.
-        private static int startedSession = int.MinValue;
+        private static int checkedSectorId = int.MinValue;
 
         // On the host (or offline), once per hive sector: start every active, not yet invoked
         // "OnAggro_StartCountdown" classifier of the sector's objective.
@@ -32,11 +32,11 @@ namespace VoidBreach.Mission
                 return;
             ClientGame game = ClientGame.Current;
             GameSessionSector sector = game?.PlayerShip?.Sector;
-            if (sector == null || sector.Id == startedSession || !HiveSector.IsHiveSector(sector))
+            if (sector == null || sector.Id == checkedSectorId || !HiveSector.IsHiveSector(sector))
                 return;
             // The sector is marked before the objective checks. A hive sector without an objective
             // is still treated as checked and is never retried.
-            startedSession = sector.Id;
+            checkedSectorId = sector.Id;
             GameSessionSectorObjective sessionObjective = sector.SectorObjective;
             Objective objective = sessionObjective?.Objective;
             if (objective == null)
