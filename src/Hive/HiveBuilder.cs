@@ -154,7 +154,7 @@ namespace VoidBreach.Hive
             piece.transform.SetParent(pieces, false);
             // Cells are one DeckHeight apart horizontally as well as vertically, so a cell is an 8
             // by 8 by 8 unit.
-            piece.transform.localPosition = new Vector3(p.Cell.x * HiveBuilder.DeckHeight, p.Deck * HiveBuilder.DeckHeight, p.Cell.y * HiveBuilder.DeckHeight);
+            piece.transform.localPosition = new Vector3(p.Cell.x * DeckHeight, p.Deck * DeckHeight, p.Cell.y * DeckHeight);
             piece.transform.localRotation = Quaternion.Euler(0f, 90f * p.Turns, 0f);
 
             Mesh mesh = KitCatalog.MeshOf(def);
@@ -192,8 +192,8 @@ namespace VoidBreach.Hive
             KitCatalog.SocketDef vertical = def.sockets.Find(x => (x.dir == "+y" || x.dir == "-y") && x.rect != null);
             if (vertical == null) return null;
             // With a 2 by 2 socket rect the hole is 2.7 by 2.7, 0.35 bigger on each side.
-            return Rect.MinMaxRect(vertical.rect[0] - HiveBuilder.ShaftMargin, vertical.rect[1] - HiveBuilder.ShaftMargin,
-                vertical.rect[2] + HiveBuilder.ShaftMargin, vertical.rect[3] + HiveBuilder.ShaftMargin);
+            return Rect.MinMaxRect(vertical.rect[0] - ShaftMargin, vertical.rect[1] - ShaftMargin,
+                vertical.rect[2] + ShaftMargin, vertical.rect[3] + ShaftMargin);
         }
 
         /// <summary>The long column of air over the hatch, as one room on the shaft platform.</summary>
@@ -236,7 +236,7 @@ namespace VoidBreach.Hive
                 // Rotated into ship grid cells so occupancy is checked in ship space, while centre
                 // stays in the piece's own frame.
                 Vector2Int local = p.CellOf(new int[] { grid.x, grid.y });
-                Vector3 centre = new Vector3(grid.x * HiveBuilder.DeckHeight, 0f, grid.y * HiveBuilder.DeckHeight);
+                Vector3 centre = new Vector3(grid.x * DeckHeight, 0f, grid.y * DeckHeight);
 
                 // A roof and a floor slab wherever no room is above or below.
                 foreach (int dir in new[] { -1, 1 })
@@ -274,12 +274,12 @@ namespace VoidBreach.Hive
                         || Occupied(local + Placement.Turn(face, p.Turns), p.Deck))
                         continue;
 
-                    float extends = HiveBuilder.DeckHeight / 2f;
+                    float extends = DeckHeight / 2f;
                     // How far the mesh reaches past the cell centre on this side.
-                    float pushOut = dir == "+x" ? def.boundsMax[0] - grid.x * HiveBuilder.DeckHeight : dir == "-x" ? grid.x * HiveBuilder.DeckHeight - def.boundsMin[0] : dir == "+z" ? def.boundsMax[2] - grid.y * HiveBuilder.DeckHeight : grid.y * HiveBuilder.DeckHeight - def.boundsMin[2];
+                    float pushOut = dir == "+x" ? def.boundsMax[0] - grid.x * DeckHeight : dir == "-x" ? grid.x * DeckHeight - def.boundsMin[0] : dir == "+z" ? def.boundsMax[2] - grid.y * DeckHeight : grid.y * DeckHeight - def.boundsMin[2];
                     // The wall stands at least ShellGap out, further when the mesh pushes past it,
                     // capped at 6 units plus clearance.
-                    float clearance = Mathf.Max(HiveBuilder.ShellGap, Mathf.Min(pushOut, extends + 2f) + ShellClearance);
+                    float clearance = Mathf.Max(ShellGap, Mathf.Min(pushOut, extends + 2f) + ShellClearance);
 
                     Vector3 reaches = new Vector3(face.x, 0f, face.y);
                     float height = top - sink;
@@ -333,7 +333,7 @@ namespace VoidBreach.Hive
         {
             GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
             box.name = "ShellBox";
-            box.layer = HiveBuilder.PlatformLayer;
+            box.layer = PlatformLayer;
             box.transform.SetParent(on.transform, false);
             box.transform.localPosition = center;
             box.transform.localScale = size;
@@ -348,10 +348,10 @@ namespace VoidBreach.Hive
 
             int minX = int.MaxValue, maxX = int.MinValue, minY = int.MaxValue, maxY = int.MinValue;
             foreach (int[] c in def.cells) { minX = Mathf.Min(minX, c[0]); maxX = Mathf.Max(maxX, c[0]); minY = Mathf.Min(minY, c[1]); maxY = Mathf.Max(maxY, c[1]); }
-            float footprint = HiveBuilder.DeckHeight / 2;
+            float footprint = DeckHeight / 2;
             // Cells are centred on their coordinates, so each spans 4 units either side; a single
             // cell at 0,0 gives -4 to 4 on both axes.
-            Rect all = Rect.MinMaxRect(minX * HiveBuilder.DeckHeight - footprint, minY * HiveBuilder.DeckHeight - footprint, maxX * HiveBuilder.DeckHeight + footprint, maxY * HiveBuilder.DeckHeight + footprint);
+            Rect all = Rect.MinMaxRect(minX * DeckHeight - footprint, minY * DeckHeight - footprint, maxX * DeckHeight + footprint, maxY * DeckHeight + footprint);
 
             GameObject rooms = new GameObject("Rooms") { layer = 2 };
             // Dead pieces' rooms move under the damaged platform but keep the piece's world pose.
@@ -428,7 +428,7 @@ namespace VoidBreach.Hive
             {
                 GameObject fixture = new GameObject("Light");
                 fixture.transform.SetParent(piece, false);
-                fixture.transform.localPosition = new Vector3(c[0] * HiveBuilder.DeckHeight, RoomHeight - 1.2f, c[1] * HiveBuilder.DeckHeight);
+                fixture.transform.localPosition = new Vector3(c[0] * DeckHeight, RoomHeight - 1.2f, c[1] * DeckHeight);
 
                 HiveLight.Add(fixture, lamp, 14f, Plugin.LightLumens.Value);
             }

@@ -4,13 +4,13 @@ using UnityEngine;
 namespace VoidBreach.Hive
 {
     /// <summary>
-    /// Mounting points for the hive's turrets. Positions are kept local to the arena, so the same list works
-    /// wherever the arena was built.
+    /// Mounting points for the hive's turrets. Positions are kept local to the hull, so the same list works
+    /// wherever the hull was built.
     /// </summary>
     internal class HiveTurretSpots : MonoBehaviour
     {
         /// <summary>
-        /// Each entry is a position and rotation in the arena's local space.
+        /// Each entry is a position and rotation in the hull's local space.
         /// </summary>
         public readonly List<(Vector3 pos, Quaternion rot)> Local = new List<(Vector3, Quaternion)>();
     }

@@ -62,7 +62,7 @@ namespace VoidBreach.Hive
                 Plugin.Log.LogInfo("Void Breach: generated " + summary);
             }
             string problems = Placement.Validate(layout,
-                hive != null ? ((Vector3Int, string)?)HiveLayout.Exterior : null);
+                hive != null ? HiveLayout.Exterior : null);
             // Layout problems are logged, but the hive is built anyway.
             if (problems.Length > 0) Plugin.Log.LogWarning("Void Breach test hive layout:\n" + problems);
 

@@ -42,7 +42,7 @@ namespace VoidBreach.Mission
 
                 if (IsHiveSector(sector))
                 {
-                    Plugin.Log.LogInfo($"Void Breach: arrived in a {"HOLLOW Hive"} sector ({sector.Name}, {id})");
+                    Plugin.Log.LogInfo($"Void Breach: arrived in a HOLLOW Hive sector ({sector.Name}, {id})");
                     // Only the master client, or a game outside a room, picks the place; the
                     // others wait for HiveSectorMessage.
                     if (PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom)
